@@ -1,0 +1,10 @@
+namespace RaporViewer.Api.Models;
+
+public enum AggregateType
+{
+    Sum,
+    Avg,
+    Count,
+    Min,
+    Max
+}

@@ -1,0 +1,10 @@
+namespace RaporViewer.Api.Models;
+
+public enum FilterType
+{
+    Text,
+    Select,
+    DateRange,
+    NumberRange,
+    Boolean
+}

@@ -1,0 +1,7 @@
+namespace RaporViewer.Api.Models;
+
+public enum UserRole
+{
+    Admin,
+    Manager
+}
