@@ -28,3 +28,7 @@ public record CompleteSetupRequest(
     int? FirmaNr = null,
     string? MetaDbDirectory = null
 );
+
+public record CompleteSetupResult(bool Success, string? ErrorMessage);
+
+public record RefreshPermissionsRequest(string SysAdminUsername, string SysAdminPassword);

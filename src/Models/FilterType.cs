@@ -6,5 +6,6 @@ public enum FilterType
     Select,
     DateRange,
     NumberRange,
-    Boolean
+    Boolean,
+    None
 }

@@ -36,7 +36,7 @@ public static class FilterTypeSuggester
             ColumnName: column.ColumnName,
             DisplayName: ToDisplayName(column.ColumnName),
             DataType: column.DataType,
-            IsVisible: true,
+            IsVisibleInGrid: true,
             IsFilterable: isFilterable,
             FilterType: filterType,
             SortOrder: sortOrder);
@@ -60,7 +60,7 @@ public static class FilterTypeSuggester
             ColumnName: $"col_{index}",
             DisplayName: liveColumn.ColumnName,
             DataType: liveColumn.DataType,
-            IsVisible: true,
+            IsVisibleInGrid: true,
             IsFilterable: isFilterable,
             FilterType: filterType,
             SortOrder: index);

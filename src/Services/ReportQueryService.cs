@@ -798,7 +798,7 @@ public class ReportQueryService : IReportQueryService
             m.ColumnName, m.Label, m.AggregateType)).ToList(),
         KpiCardsSerializer.Deserialize(report.KpiCardsJson));
 
-    private static string Sanitize(string identifier)
+    internal static string Sanitize(string identifier)
     {
         // Removes bracket and quote characters so a name cannot close the bracketed identifier.
         return identifier.Replace("]", "").Replace("[", "").Replace("'", "");
