@@ -308,7 +308,8 @@ public class ReportQueryService : IReportQueryService
             // This appends to the filter clause, so WHERE is added only when no filter produced
             // one.
             exSqlBuilder.Append(exSqlBuilder.Length == 0 ? " WHERE " : " AND ");
-            exSqlBuilder.Append($"[{Sanitize(col.ColumnName)}] NOT IN ({string.Join(", ", names)})");
+            // NULL cells are not among the excluded values, so they stay (NOT IN alone would drop them).
+            exSqlBuilder.Append($"([{Sanitize(col.ColumnName)}] IS NULL OR [{Sanitize(col.ColumnName)}] NOT IN ({string.Join(", ", names)}))");
         }
         whereSql = exSqlBuilder.ToString();
 
@@ -417,9 +418,9 @@ public class ReportQueryService : IReportQueryService
                     {
                         whereParts.Append(whereParts.Length == 0 ? " WHERE " : " AND ");
                         whereParts.Append($"{col2} >= @{paramName}From");
-                        // This parse uses the current culture, unlike the in-memory path, which
-                        // uses the invariant culture. A bad date throws FormatException.
-                        parameters.Add(paramName + "From", DateTime.Parse(f.Value));
+                        // Like the in-memory path, this parse uses the invariant culture. A bad
+                        // date throws FormatException.
+                        parameters.Add(paramName + "From", DateTime.Parse(f.Value, CultureInfo.InvariantCulture));
                     }
                     if (!string.IsNullOrWhiteSpace(f.ValueTo))
                     {
@@ -427,7 +428,7 @@ public class ReportQueryService : IReportQueryService
                         whereParts.Append($"{col2} < @{paramName}To");
                         // The upper date bound is exclusive on the next day, so the whole To day
                         // is included even when values carry a time.
-                        parameters.Add(paramName + "To", DateTime.Parse(f.ValueTo).AddDays(1));
+                        parameters.Add(paramName + "To", DateTime.Parse(f.ValueTo, CultureInfo.InvariantCulture).AddDays(1));
                     }
                     break;
 
@@ -436,7 +437,7 @@ public class ReportQueryService : IReportQueryService
                     {
                         whereParts.Append(whereParts.Length == 0 ? " WHERE " : " AND ");
                         whereParts.Append($"{col2} >= @{paramName}From");
-                        parameters.Add(paramName + "From", decimal.Parse(f.Value));
+                        parameters.Add(paramName + "From", decimal.Parse(f.Value, CultureInfo.InvariantCulture));
                     }
                     if (!string.IsNullOrWhiteSpace(f.ValueTo))
                     {
@@ -444,7 +445,7 @@ public class ReportQueryService : IReportQueryService
                         whereParts.Append($"{col2} <= @{paramName}To");
                         // Number ranges include both ends, unlike date ranges, whose upper bound
                         // is exclusive.
-                        parameters.Add(paramName + "To", decimal.Parse(f.ValueTo));
+                        parameters.Add(paramName + "To", decimal.Parse(f.ValueTo, CultureInfo.InvariantCulture));
                     }
                     break;
             }
@@ -613,8 +614,8 @@ public class ReportQueryService : IReportQueryService
 
             if (av is null && bv is null) return 0;
             // Nulls sort first in ascending order and last in descending order.
-            if (av is null) return -1;
-            if (bv is null) return 1;
+            if (av is null) return desc ? 1 : -1;
+            if (bv is null) return desc ? -1 : 1;
 
             int cmp;
             // Values of the same type use their own comparison; mixed types fall back to invariant

@@ -96,6 +96,13 @@ public class ReportTemplateService : IReportTemplateService
 
             foreach (var t in pending)
             {
+                // A template whose name was already added in this run is skipped like an existing report.
+                if (existingNames.Contains(t.Name))
+                {
+                    results.Add(new ReportTemplateApplyResultItem(t.Key, t.Name, "AtlandiZatenVar", "Bu isimde bir rapor zaten mevcut."));
+                    continue;
+                }
+
                 string viewName;
                 if (t.ViewNamePattern.Contains("{FIRMA}"))
                 {

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
 using System.Text.Json;
 using RaporViewer.Api.Dtos;
 
@@ -7,7 +8,8 @@ namespace RaporViewer.Api.Services;
 
 /// <summary>
 /// Arka planda guncelleme (self-update) mantigi. Surum bildirimi yapilandirilan URL'den okunur
-/// (latest.json), yeni paket gecici bir dizine indirilir ve update.ps1 betigi baslatilir.
+/// (latest.json), yeni paket gecici bir dizine indirilir, SHA-256 ozeti bildirimdekiyle karsilastirilir
+/// ve update.ps1 betigi baslatilir.
 /// Ardindan IHostApplicationLifetime.StopApplication() ile uygulama durdurulur.
 /// </summary>
 public class UpdateService : IUpdateService
@@ -94,6 +96,18 @@ public class UpdateService : IUpdateService
         catch (Exception ex)
         {
             return new ApplyUpdateResult(false, "Guncelleme paketi indirilemedi: " + ex.Message);
+        }
+
+        // Ozeti bildirimdeki SHA-256 ile ayni olmayan (ya da ozeti bildirilmeyen) paket betige verilmez.
+        string packageHash;
+        await using (var package = File.OpenRead(zipPath))
+        {
+            packageHash = Convert.ToHexString(await SHA256.HashDataAsync(package, ct));
+        }
+        if (!string.Equals(packageHash, manifest.Sha256, StringComparison.OrdinalIgnoreCase))
+        {
+            File.Delete(zipPath);
+            return new ApplyUpdateResult(false, "Guncelleme paketi dogrulanamadi: SHA-256 ozeti surum bildirimindekiyle uyusmuyor.");
         }
 
         try

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -37,6 +38,24 @@ public class ReportDataTests(ApiFactory factory) : IClassFixture<ApiFactory>
             .Content.ReadFromJsonAsync<ReportQueryResult>();
         Assert.Equal(2, listed!.TotalCount);
         Assert.Equal([1000m, 3200m], listed.Rows.Select(r => Number(r, "Borc")).Order());
+
+        // Range bounds mean the same under a comma-decimal culture and a non-Gregorian calendar.
+        foreach (var culture in new[] { "tr-TR", "th-TH" })
+        {
+            CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo(culture);
+            try
+            {
+                var bounded = await (await admin.PostAsJsonAsync($"api/reports/{view}/query", new ReportQueryRequest(
+                    [new("Borc", "750.25", "750.25"), new("Tarih", "2026-01-01", "2026-02-28")])))
+                    .Content.ReadFromJsonAsync<ReportQueryResult>();
+                Assert.Equal("120.02.001", Text(bounded!.Rows.Single(), "HesapKodu"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
+        }
 
         var stock = await (await admin.PostAsJsonAsync($"api/reports/{procedure}/query", new ReportQueryRequest(
             [new("col_1", "KG", null), new("col_3", "100", null), new("col_2", "2026-01-01", "2026-03-01")], Page: 2, PageSize: 1, SortColumn: "col_0", SortDesc: true)))

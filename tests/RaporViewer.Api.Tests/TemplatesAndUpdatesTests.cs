@@ -87,6 +87,18 @@ public class TemplatesAndUpdatesTests
         factory.Settings["UpdateManifestUrl"] = ManifestUrl;
         var admin = await factory.LoginAsync();
         var stopping = factory.Services.GetRequiredService<Microsoft.Extensions.Hosting.IHostApplicationLifetime>().ApplicationStopping;
+        var updateServer = Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/update-server");
+
+        // A package that does not match the manifest's SHA-256 is not handed to the updater.
+        var tampered = Path.Combine(updateServer, $"tampered-{Guid.NewGuid():N}.json");
+        File.WriteAllText(tampered, File.ReadAllText(Path.Combine(updateServer, "latest.json")).Replace("\"sha256\": \"5d", "\"sha256\": \"6d"));
+        var config = factory.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>();
+        config["UpdateManifestUrl"] = ManifestUrl.Replace("latest.json", Path.GetFileName(tampered));
+        var refused = await (await admin.PostAsync("api/admin/updates/apply", null)).Content.ReadFromJsonAsync<ApplyUpdateResult>();
+        File.Delete(tampered);
+        Assert.False(refused!.Success);
+        Assert.False(stopping.IsCancellationRequested);
+        config["UpdateManifestUrl"] = ManifestUrl;
 
         var result = await (await admin.PostAsync("api/admin/updates/apply", null)).Content.ReadFromJsonAsync<ApplyUpdateResult>();
         Assert.True(result!.Success, result.ErrorMessage);
@@ -98,8 +110,7 @@ public class TemplatesAndUpdatesTests
         Assert.EndsWith("update.ps1", args[Array.IndexOf(args, "-File") + 1]);
         Assert.Equal(AppContext.BaseDirectory.TrimEnd('/'), args[Array.IndexOf(args, "-InstallDir") + 1]);
         var zipPath = args[Array.IndexOf(args, "-ZipPath") + 1];
-        var served = Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/update-server/raporviewer-1.1.0.zip");
-        Assert.Equal(File.ReadAllBytes(served), File.ReadAllBytes(zipPath));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(updateServer, "raporviewer-1.1.0.zip")), File.ReadAllBytes(zipPath));
         File.Delete(zipPath);
         File.Delete(log);
     }
