@@ -200,7 +200,7 @@ public class ReportQueryService : IReportQueryService
         var usedAliases = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var keyMap = new List<(string Orig, string Safe)>();
 
-        var paramIndex = 0;
+        var dIndex = 0;
 
         foreach (var d in request.Dimensions ?? new List<AggregateDimension>())
         {
@@ -238,7 +238,7 @@ public class ReportQueryService : IReportQueryService
             var origAlias = string.IsNullOrWhiteSpace(d.Alias) ? column.ColumnName : SafeAlias(d.Alias!);
             // SQL uses generated names d0, d1 and m0, m1 instead of client aliases; keyMap turns
             // them back into aliases when rows are read.
-            var safe = $"d{paramIndex++}";
+            var safe = $"d{dIndex++}";
             usedAliases.Add(origAlias);
             projections.Add($"{expr} AS {safe}");
             groupByCols.Add(expr);
@@ -318,9 +318,9 @@ public class ReportQueryService : IReportQueryService
         {
             // OrderBy matches a client alias without regard to case and sorts by its generated SQL
             // name; an unknown alias throws instead of being ignored.
-            var last = keyMap.FirstOrDefault(k => string.Equals(k.Orig, request.OrderBy, StringComparison.OrdinalIgnoreCase));
-            if (last.Safe is null) throw new ArgumentException($"OrderBy bulunamadi: {request.OrderBy}");
-            orderSql = $"ORDER BY {last.Safe} {(request.Desc ? "DESC" : "ASC")}";
+            var orderKey = keyMap.FirstOrDefault(k => string.Equals(k.Orig, request.OrderBy, StringComparison.OrdinalIgnoreCase));
+            if (orderKey.Safe is null) throw new ArgumentException($"OrderBy bulunamadi: {request.OrderBy}");
+            orderSql = $"ORDER BY {orderKey.Safe} {(request.Desc ? "DESC" : "ASC")}";
         }
         else if (groupByCols.Count > 0)
         {
@@ -349,10 +349,10 @@ public class ReportQueryService : IReportQueryService
         var rows = rowsRaw.Take(top).Select(r =>
         {
             var d = (IDictionary<string, object>)r;
-            var csv = new Dictionary<string, object?>();
+            var row = new Dictionary<string, object?>();
             foreach (var (orig, safe) in keyMap)
-                csv[orig] = d[safe] is DBNull ? null : d[safe];
-            return csv;
+                row[orig] = d[safe] is DBNull ? null : d[safe];
+            return row;
         }).ToList();
 
         return new AggregateResult(rows, truncated);
