@@ -393,14 +393,14 @@ public class ReportQueryService : IReportQueryService
             if (string.IsNullOrWhiteSpace(f.Value) && string.IsNullOrWhiteSpace(f.ValueTo))
                 continue;
 
-            var col2 = "[" + Sanitize(col.ColumnName) + "]";
+            var bracketed = "[" + Sanitize(col.ColumnName) + "]";
             var paramName = $"p{paramIndex++}";
 
             switch (col.FilterType)
             {
                 case FilterType.Text:
                     whereParts.Append(whereParts.Length == 0 ? " WHERE " : " AND ");
-                    whereParts.Append($"{col2} LIKE @{paramName}");
+                    whereParts.Append($"{bracketed} LIKE @{paramName}");
                     // Text filters are contains-matches. LIKE wildcards inside the value are not
                     // escaped and keep their pattern meaning.
                     parameters.Add(paramName, "%" + f.Value + "%");
@@ -409,7 +409,7 @@ public class ReportQueryService : IReportQueryService
                 case FilterType.Select:
                 case FilterType.Boolean:
                     whereParts.Append(whereParts.Length == 0 ? " WHERE " : " AND ");
-                    whereParts.Append($"{col2} = @{paramName}");
+                    whereParts.Append($"{bracketed} = @{paramName}");
                     parameters.Add(paramName, f.Value);
                     break;
 
@@ -417,7 +417,7 @@ public class ReportQueryService : IReportQueryService
                     if (!string.IsNullOrWhiteSpace(f.Value))
                     {
                         whereParts.Append(whereParts.Length == 0 ? " WHERE " : " AND ");
-                        whereParts.Append($"{col2} >= @{paramName}From");
+                        whereParts.Append($"{bracketed} >= @{paramName}From");
                         // Like the in-memory path, this parse uses the invariant culture. A bad
                         // date throws FormatException.
                         parameters.Add(paramName + "From", DateTime.Parse(f.Value, CultureInfo.InvariantCulture));
@@ -425,7 +425,7 @@ public class ReportQueryService : IReportQueryService
                     if (!string.IsNullOrWhiteSpace(f.ValueTo))
                     {
                         whereParts.Append(whereParts.Length == 0 ? " WHERE " : " AND ");
-                        whereParts.Append($"{col2} < @{paramName}To");
+                        whereParts.Append($"{bracketed} < @{paramName}To");
                         // The upper date bound is exclusive on the next day, so the whole To day
                         // is included even when values carry a time.
                         parameters.Add(paramName + "To", DateTime.Parse(f.ValueTo, CultureInfo.InvariantCulture).AddDays(1));
@@ -436,13 +436,13 @@ public class ReportQueryService : IReportQueryService
                     if (!string.IsNullOrWhiteSpace(f.Value))
                     {
                         whereParts.Append(whereParts.Length == 0 ? " WHERE " : " AND ");
-                        whereParts.Append($"{col2} >= @{paramName}From");
+                        whereParts.Append($"{bracketed} >= @{paramName}From");
                         parameters.Add(paramName + "From", decimal.Parse(f.Value, CultureInfo.InvariantCulture));
                     }
                     if (!string.IsNullOrWhiteSpace(f.ValueTo))
                     {
                         whereParts.Append(whereParts.Length == 0 ? " WHERE " : " AND ");
-                        whereParts.Append($"{col2} <= @{paramName}To");
+                        whereParts.Append($"{bracketed} <= @{paramName}To");
                         // Number ranges include both ends, unlike date ranges, whose upper bound
                         // is exclusive.
                         parameters.Add(paramName + "To", decimal.Parse(f.ValueTo, CultureInfo.InvariantCulture));
@@ -675,7 +675,7 @@ public class ReportQueryService : IReportQueryService
         var isTextLike = column.DataType.Contains("char", StringComparison.OrdinalIgnoreCase)
                          || column.DataType.Contains("text", StringComparison.OrdinalIgnoreCase);
         // Empty strings are excluded only for text-like types, where comparing to '' is valid.
-        var emptyString = isTextLike ? $"AND {col} <> ''" : string.Empty;
+        var notEmptySql = isTextLike ? $"AND {col} <> ''" : string.Empty;
 
         // Ondalikli sayi turlerinde deger decimal(28,4)'e cevrilip metne donusturulur;
         // sonuctaki gereksiz sondaki sifirlar (ornek: "350.75280000" -> "350.7528") temizlenir.
@@ -687,7 +687,7 @@ public class ReportQueryService : IReportQueryService
         var sql = $@"
             SELECT DISTINCT TOP (200) {nvarCharCast} AS Value
             FROM {fullViewName}
-            WHERE {col} IS NOT NULL {emptyString}
+            WHERE {col} IS NOT NULL {notEmptySql}
             ORDER BY Value";
 
         await using var conn = new SqlConnection(_logoConnectionString);
