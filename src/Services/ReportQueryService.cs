@@ -720,7 +720,7 @@ public class ReportQueryService : IReportQueryService
         var groupCol = "[" + Sanitize(request.GroupColumn) + "]";
         // A prefix of 1 to 50 groups accounts by their leading characters. Any other value groups
         // by the full value.
-        var prefix = request.GroupPrefixLength is > 0 and <= 50 ? request.GroupPrefixLength : (int?)null;
+        var prefix = request.GroupPrefixLength is > 0 and <= 50 ? request.GroupPrefixLength : null;
         var groupExpr = prefix is null ? groupCol : $"LEFT({groupCol}, {prefix})";
 
         var debitCol = "[" + Sanitize(request.DebitColumn) + "]";
