@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text;
 using RaporViewer.Api.Dtos;
 using RaporViewer.Api.Models;
 
@@ -31,13 +33,12 @@ public static class FilterTypeSuggester
             _ => FilterType.Text,
         };
         // No branch yields FilterType.None, so every suggested column is filterable.
-        var isFilterable = filterType != FilterType.None;
         return new ReportColumnInput(
             ColumnName: column.ColumnName,
             DisplayName: ToDisplayName(column.ColumnName),
             DataType: column.DataType,
             IsVisibleInGrid: true,
-            IsFilterable: isFilterable,
+            IsFilterable: filterType != FilterType.None,
             FilterType: filterType,
             SortOrder: sortOrder);
     }
@@ -55,13 +56,12 @@ public static class FilterTypeSuggester
             "bit" => FilterType.Boolean,
             _ => FilterType.Text,
         };
-        var isFilterable = filterType != FilterType.None;
         return new ReportColumnInput(
             ColumnName: $"col_{index}",
             DisplayName: liveColumn.ColumnName,
             DataType: liveColumn.DataType,
             IsVisibleInGrid: true,
-            IsFilterable: isFilterable,
+            IsFilterable: filterType != FilterType.None,
             FilterType: filterType,
             SortOrder: index);
     }
@@ -70,7 +70,7 @@ public static class FilterTypeSuggester
     {
         // Convert snake_case and PascalCase to title case: BranchNo → Branch No, CollectionDt → Collection Dt
         var snake = columnName.Replace("_", " ");
-        var result = new System.Text.StringBuilder();
+        var result = new StringBuilder();
         for (int i = 0; i < snake.Length; i++)
         {
             // Splits only at a lower-to-upper change, so runs of capitals such as "ID" stay whole.
@@ -78,9 +78,8 @@ public static class FilterTypeSuggester
                 result.Append(' ');
             result.Append(snake[i]);
         }
-        var ti = System.Globalization.CultureInfo.InvariantCulture.TextInfo;
         // Lowercasing first makes ToTitleCase rewrite all-caps words: "BRANCH_NO" becomes "Branch
         // No".
-        return ti.ToTitleCase(result.ToString().ToLower(System.Globalization.CultureInfo.InvariantCulture).Trim());
+        return CultureInfo.InvariantCulture.TextInfo.ToTitleCase(result.ToString().ToLower(CultureInfo.InvariantCulture).Trim());
     }
 }
