@@ -128,7 +128,7 @@ public class UpdateService : IUpdateService
             return new ApplyUpdateResult(false, "Guncelleme betigi baslatilamadi: " + ex.Message);
         }
 
-        // Cevap/yanit tarayiciya gitsin diye biraz bekleyip surecin (Windows servisi olarak) sonlanmasini iste.
+        // Yanit tarayiciya gitsin diye biraz bekleyip surecin (Windows servisi olarak) sonlanmasini iste.
         // CancellationToken.None: istek iptali bu uygulama-omurlu isi durdurmasin.
         _ = Task.Run(async () =>
         {
